@@ -1,0 +1,555 @@
+/*
+ * Blazor page for step 2 that shows the date ranges held in the shared AppState and lets the user
+ * pick a grouping, tick ranges, export them to CSV and save them for the cleanup step. The page
+ * subscribes to State.Changed when it starts and unsubscribes in Dispose, so it re-renders
+ * whenever shared state moves, including changes raised from other threads. The selection lives in
+ * State.Included as (From, To) pairs. Each edit calls State.Raise, which runs OnChanged, refreshes
+ * the cached totals and re-renders. Errors, notices and the busy spinner are page-local fields,
+ * while range loading and its errors belong to AppState.
+ */
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
+using PhotoSafe.App.Components;
+using PhotoSafe.Core.Ranges;
+using PhotoSafe.Core.Space;
+
+namespace PhotoSafe.App.Pages;
+
+// ROUTE: /ranges - Step 2, verified date ranges. Failures stay on the
+// page, and until the phone is scanned a note warns that the ranges
+// cannot include photos that are not copied yet.
+[Route("/ranges")]
+public class Step2Ranges : ComponentBase, IDisposable
+{
+  /// <summary>
+  /// Set by dependency injection before OnInitializedAsync runs, so the null! initialisers are
+  /// never read.
+  /// </summary>
+  [Inject] private NavigationManager Nav { get; set; } = null!;
+  [Inject] private ISaveFilePicker SavePicker { get; set; } = null!;
+  [Inject] private AppState State { get; set; } = null!;
+
+  /// <summary>
+  /// Page-local error shown in the first AlertCard. Load failures use State.RangesError and the
+  /// second card instead.
+  /// </summary>
+  private string? _error;
+  private string? _notice;
+  /// <summary>
+  /// True while an export or save runs. It disables the row checkboxes and action buttons and shows
+  /// the spinner with _busyText.
+  /// </summary>
+  private bool _busy;
+  private string _busyText = string.Empty;
+  /// <summary>
+  /// Cached totals of the selected ranges, recomputed by UpdateTotals so rendering does not sum
+  /// them on each pass.
+  /// </summary>
+  private int _selPhotos;
+  private int _selVideos;
+  private long _selBytes;
+
+  // The latest date the custom fields will accept.
+  private string? MaxDate => State.SafeThrough?.ToString("yyyy-MM-dd");
+
+  /// <summary>
+  /// Subscribes before loading so that Changed events raised while the load runs reach this page.
+  /// </summary>
+  protected override async Task OnInitializedAsync()
+  {
+    State.Changed += OnChanged;
+    UpdateTotals();
+    // Starts a load only when none has finished or is running and the app is not busy. This stops
+    // a revisit of the page from reloading or starting a second concurrent load.
+    if (!State.RangesLoaded && !State.LoadingRanges && !State.Busy)
+      await State.LoadRangesAsync();
+  }
+
+  /// <summary>
+  /// Changed may fire off the renderer's thread, so the work is marshalled with InvokeAsync. The
+  /// task is discarded because an event handler cannot await it.
+  /// </summary>
+  private void OnChanged()
+  {
+    _ = InvokeAsync(() =>
+    {
+      UpdateTotals();
+      // Same guard as on start, plus a catalog check. While no SSD folder is chosen nothing loads,
+      // and the first Changed event after a catalog appears starts the load.
+      if (!State.RangesLoaded && !State.LoadingRanges && !State.Busy
+          && State.Catalog != null)
+        _ = State.LoadRangesAsync();
+      // Needed because a Changed event is not a UI event, and Blazor would not re-render on its
+      // own.
+      StateHasChanged();
+    });
+  }
+
+  private void UpdateTotals()
+  {
+    // Takes one snapshot so all three sums see the same ranges. For example, ranges with 120 and
+    // 30 photos give _selPhotos = 150.
+    var chosen = State.IncludedRanges.ToList();
+    _selPhotos = chosen.Sum(r => r.Photos);
+    _selVideos = chosen.Sum(r => r.Videos);
+    _selBytes = chosen.Sum(r => r.SizeBytes);
+  }
+
+  private void DismissError() => _error = null;
+
+  /// <summary>
+  /// The error lives in shared state, so Raise is needed for this page and any other subscriber to
+  /// redraw without it.
+  /// </summary>
+  private void DismissRangesError()
+  {
+    State.RangesError = null;
+    State.Raise();
+  }
+
+  /// <summary>
+  /// Clears the selection because the (From, To) keys of the old grouping would not match the
+  /// ranges of the new one. For example, a month key such as March would not match a whole year.
+  /// </summary>
+  private async Task ChooseGrouping(RangeGrouping grouping)
+  {
+    _error = null;
+    State.Grouping = grouping;
+    State.Included.Clear();
+    _notice = null;
+    // Loads with the new grouping. For Custom it uses whatever dates are already in
+    // State.CustomFrom and CustomTo, without the validation that Apply runs.
+    await State.LoadRangesAsync();
+  }
+
+  private async Task ApplyCustomAsync()
+  {
+    _error = null;
+    // Returns an error message or null. On an error no load happens and the current selection is
+    // kept.
+    var problem = RangeBuilder.ValidateCustom(
+        State.CustomFrom, State.CustomTo, State.SafeThrough);
+    if (problem != null) { _error = problem; return; }
+    State.Included.Clear();
+    await State.LoadRangesAsync();
+  }
+
+  /// <summary>
+  /// Ranges are identified by their (From, To) pair, so the same days stay ticked after a Refresh
+  /// that returns the same ranges.
+  /// </summary>
+  private void Toggle(DateRange range, bool on)
+  {
+    if (on) State.Included.Add((range.From, range.To));
+    else State.Included.Remove((range.From, range.To));
+    State.Raise();
+  }
+
+  /// <summary>
+  /// Adds only ranges whose status is Ready and keeps anything already ticked, so it widens the
+  /// selection and never narrows it.
+  /// </summary>
+  private void SelectAllReady()
+  {
+    foreach (var r in State.Ranges.Where(
+        r => r.Status == RangeStatus.Ready))
+      State.Included.Add((r.From, r.To));
+    State.Raise();
+  }
+
+  private void ClearSelection()
+  {
+    State.Included.Clear();
+    State.Raise();
+  }
+
+  // Writing the CSV runs off the UI thread with the usual spinner.
+  private async Task ExportAsync()
+  {
+    _error = null;
+    try
+    {
+      var path = SavePicker.PickCsv("Export ranges",
+          $"PhotoSafe-ranges-{DateTime.Now:yyyy-MM-dd}.csv",
+          State.Catalog?.SsdFolder);
+      // A null path means the picker was cancelled. The early return skips the spinner, and
+      // finally just resets _busy.
+      if (path == null) return;
+
+      _busy = true;
+      _busyText = "Writing the CSV file...";
+      // Forces a render now so the spinner shows before the await. Otherwise the page would only
+      // redraw when the handler returns.
+      StateHasChanged();
+      // Copies the selection on the UI thread so the worker never reads shared state while the
+      // user changes it.
+      var chosen = State.IncludedRanges.ToList();
+      await Task.Run(() => RangeCsvExporter.WriteFile(path, chosen));
+      // Builds the count with its plural. For example, 1 gives "Saved 1 range to …" and 3 gives
+      // "Saved 3 ranges to …".
+      _notice = $"Saved {chosen.Count:N0} range"
+          + $"{(chosen.Count == 1 ? "" : "s")} to {path}";
+    }
+    catch (Exception ex)
+    {
+      // Also catches picker failures, so any error leaves the user on the page with a message. The
+      // re-render after the handler completes hides the spinner.
+      _error = "The CSV file could not be saved: " + ex.Message
+          + "\nChoose another folder or file name and try Export CSV again.";
+    }
+    finally { _busy = false; }
+  }
+
+  // Step 3 needs the ranges stored on the SSD. Saving them writes to
+  // the external SSD, so it runs off the UI thread and shows the
+  // spinner.
+  private async Task NextAsync()
+  {
+    _error = null;
+    _busy = true;
+    _busyText = "Saving the selected ranges...";
+    StateHasChanged();
+    try
+    {
+      // Navigation happens only after the save succeeds. A failure keeps the user here with the
+      // selection intact.
+      await Task.Run(State.SaveIncludedForCleanup);
+      Nav.NavigateTo("/cleanup");
+    }
+    catch (Exception ex)
+    {
+      _error = "The selected ranges could not be saved: " + ex.Message
+          + "\nCheck that the SSD is plugged in, then choose Next again.";
+    }
+    finally { _busy = false; }
+  }
+
+  /// <summary>
+  /// Removes the handler so the shared AppState stops calling into this page after it is gone.
+  /// </summary>
+  public void Dispose() => State.Changed -= OnChanged;
+
+  /// <summary>
+  /// Sequence numbers are fixed constants, and inside loops the same numbers repeat each iteration,
+  /// which is how Blazor's diffing expects them.
+  /// </summary>
+  protected override void BuildRenderTree(RenderTreeBuilder __builder)
+  {
+    __builder.AddMarkupContent(0, "<div class=\"step-header\"><div class=\"step-of\">Step 2 of 3</div>\n    <h1>Verified date ranges</h1>\n    <p>Whole-day date ranges where every item is verified on the SSD. Tick the ranges you want to clean up in Google Photos.</p></div>\n\n");
+    __builder.OpenComponent<AlertCard>(1);
+    __builder.AddComponentParameter(2, "Message", _error);
+    __builder.AddComponentParameter(3, "OnDismiss",
+        EventCallback.Factory.Create(this, DismissError));
+    __builder.CloseComponent();
+    __builder.AddMarkupContent(4, "\n");
+    // Shows load failures from AppState, which survive navigation because they live in shared
+    // state.
+    __builder.OpenComponent<AlertCard>(5);
+    __builder.AddComponentParameter(6, "Message", State.RangesError);
+    __builder.AddComponentParameter(7, "OnDismiss",
+        EventCallback.Factory.Create(this, DismissRangesError));
+    __builder.CloseComponent();
+
+    if (_notice != null)
+    {
+      __builder.OpenElement(8, "div");
+      __builder.AddAttribute(9, "class", "panel ok");
+      __builder.AddAttribute(10, "role", "status");
+      __builder.AddContent(11, _notice);
+      __builder.CloseElement();
+    }
+
+    // Without a catalog, the early return leaves only the header, the alerts and any notice on the
+    // page.
+    if (State.Catalog == null)
+    {
+      __builder.AddMarkupContent(12, "<div class=\"card\"><p>The SSD folder is not chosen (or the SSD is not plugged in). <a href=\"/\">Go to Step 1</a> and choose the To folder.</p></div>");
+      return;
+    }
+
+    // Shown only after a load, when the loaded ranges were built without phone scan data.
+    if (!State.RangesIncludeScan && State.RangesLoaded)
+    {
+      __builder.AddMarkupContent(13, "<div class=\"panel warn\" role=\"note\">\n            PhotoSafe has not looked at the phone since it started. <a href=\"/\">Scan the phone in Step 1</a> so ranges can include photos that are not copied yet.\n        </div>");
+    }
+
+    __builder.OpenElement(14, "div");
+    __builder.AddAttribute(15, "class", "card");
+    __builder.AddMarkupContent(16, "<h2>Group by</h2>\n        ");
+    __builder.OpenElement(17, "div");
+    __builder.AddAttribute(18, "class", "options inline");
+    // Each iteration gets its own option variable, so every radio's handler chooses its own
+    // grouping.
+    foreach (var option in new[] {
+        RangeGrouping.Month, RangeGrouping.Year, RangeGrouping.Custom })
+    {
+      __builder.OpenElement(19, "label");
+      __builder.OpenElement(20, "input");
+      __builder.AddAttribute(21, "type", "radio");
+      __builder.AddAttribute(22, "name", "grouping");
+      __builder.AddAttribute(23, "checked", State.Grouping == option);
+      // Radios are disabled during a load so a second grouping change cannot start an overlapping
+      // load.
+      __builder.AddAttribute(24, "disabled", State.LoadingRanges);
+      __builder.AddAttribute(25, "onchange",
+          EventCallback.Factory.Create<ChangeEventArgs>(this, () => ChooseGrouping(option)));
+      __builder.CloseElement();
+      __builder.AddMarkupContent(26, "\n                    ");
+      // Writes the enum value's name as the label text, for example "Month".
+      __builder.AddContent(27, option);
+      __builder.CloseElement();
+    }
+    __builder.CloseElement();
+
+    if (State.Grouping == RangeGrouping.Custom)
+    {
+      __builder.OpenElement(28, "div");
+      __builder.AddAttribute(29, "class", "row");
+      __builder.AddMarkupContent(30, "<label class=\"label\" for=\"custom-from\">From</label>\n                ");
+      __builder.OpenElement(31, "input");
+      __builder.AddAttribute(32, "id", "custom-from");
+      __builder.AddAttribute(33, "type", "date");
+      // When nothing is verified, SafeThrough is null and so is MaxDate.
+      __builder.AddAttribute(34, "max", MaxDate);
+      __builder.AddAttribute(35, "disabled", State.LoadingRanges);
+      __builder.AddAttribute(36, "value", BindConverter.FormatValue(
+          State.CustomFrom, "yyyy-MM-dd", CultureInfo.InvariantCulture));
+      // The binder parses yyyy-MM-dd with the invariant culture and only stores the value. The
+      // ranges change only when Apply is pressed.
+      __builder.AddAttribute(37, "onchange", EventCallback.Factory.CreateBinder(this,
+          value => State.CustomFrom = value, State.CustomFrom,
+          "yyyy-MM-dd", CultureInfo.InvariantCulture));
+      // Tells the renderer that the binder keeps the value attribute in step with what the user
+      // types.
+      __builder.SetUpdatesAttributeName("value");
+      __builder.CloseElement();
+      __builder.AddMarkupContent(38, "\n                ");
+      __builder.AddMarkupContent(39, "<label class=\"label\" for=\"custom-to\">To</label>\n                ");
+      __builder.OpenElement(40, "input");
+      __builder.AddAttribute(41, "id", "custom-to");
+      __builder.AddAttribute(42, "type", "date");
+      __builder.AddAttribute(43, "max", MaxDate);
+      __builder.AddAttribute(44, "disabled", State.LoadingRanges);
+      __builder.AddAttribute(45, "value", BindConverter.FormatValue(
+          State.CustomTo, "yyyy-MM-dd", CultureInfo.InvariantCulture));
+      __builder.AddAttribute(46, "onchange", EventCallback.Factory.CreateBinder(this,
+          value => State.CustomTo = value, State.CustomTo,
+          "yyyy-MM-dd", CultureInfo.InvariantCulture));
+      __builder.SetUpdatesAttributeName("value");
+      __builder.CloseElement();
+      __builder.AddMarkupContent(47, "\n                ");
+      __builder.OpenElement(48, "button");
+      __builder.AddAttribute(49, "type", "button");
+      __builder.AddAttribute(50, "class", "btn btn-secondary");
+      __builder.AddAttribute(51, "disabled", State.LoadingRanges);
+      __builder.AddAttribute(52, "onclick",
+          EventCallback.Factory.Create<MouseEventArgs>(this, ApplyCustomAsync));
+      __builder.AddContent(53, "Apply");
+      __builder.CloseElement();
+      __builder.CloseElement();
+    }
+
+    __builder.OpenElement(54, "div");
+    __builder.AddAttribute(55, "class", "row");
+    // Loading takes priority, then the safe-through date, then a nothing-verified message that
+    // appears only after a load with no SafeThrough. Before any load, only the Refresh button
+    // shows.
+    if (State.LoadingRanges)
+    {
+      __builder.OpenComponent<Spinner>(56);
+      __builder.AddComponentParameter(57, "Text", "Reading the catalog...");
+      __builder.CloseComponent();
+    }
+    else if (State.SafeThrough is { } through)
+    {
+      __builder.OpenElement(58, "span");
+      __builder.AddContent(59, "Safe through ");
+      __builder.OpenElement(60, "strong");
+      __builder.AddContent(61, through.ToString("d MMMM yyyy"));
+      __builder.CloseElement();
+      __builder.AddContent(62, ": the newest day is left out because more photos may still arrive that day.");
+      __builder.CloseElement();
+    }
+    else if (State.RangesLoaded)
+    {
+      __builder.AddMarkupContent(63, "<span>Nothing is verified yet. <a href=\"/\">Copy from the phone in Step 1</a>.</span>");
+    }
+    __builder.OpenElement(64, "button");
+    __builder.AddAttribute(65, "type", "button");
+    __builder.AddAttribute(66, "class", "btn btn-secondary btn-small");
+    __builder.AddAttribute(67, "disabled", State.LoadingRanges);
+    // Reloads without clearing the selection, so ticks keyed by dates survive when the same ranges
+    // come back.
+    __builder.AddAttribute(68, "onclick",
+        EventCallback.Factory.Create<MouseEventArgs>(this, State.LoadRangesAsync));
+    __builder.AddContent(69, "Refresh");
+    __builder.CloseElement();
+    __builder.CloseElement();
+    __builder.CloseElement();
+
+    // The table and its actions show only when at least one range exists.
+    if (State.Ranges.Count > 0)
+    {
+      __builder.OpenElement(70, "div");
+      __builder.AddAttribute(71, "class", "card");
+      __builder.AddMarkupContent(72, "<h2>Ranges</h2>\n            ");
+      __builder.OpenElement(73, "div");
+      __builder.AddAttribute(74, "class", "actions");
+      __builder.OpenElement(75, "button");
+      __builder.AddAttribute(76, "type", "button");
+      __builder.AddAttribute(77, "class", "btn btn-secondary btn-small");
+      __builder.AddAttribute(78, "disabled", State.LoadingRanges || _busy);
+      __builder.AddAttribute(79, "onclick",
+          EventCallback.Factory.Create<MouseEventArgs>(this, SelectAllReady));
+      __builder.AddContent(80, "Select all ready");
+      __builder.CloseElement();
+      __builder.AddMarkupContent(81, "\n                ");
+      __builder.OpenElement(82, "button");
+      __builder.AddAttribute(83, "type", "button");
+      __builder.AddAttribute(84, "class", "btn btn-secondary btn-small");
+      // Clear is also disabled when nothing is selected, since it would have no effect.
+      __builder.AddAttribute(85, "disabled", State.LoadingRanges || _busy
+          || State.Included.Count == 0);
+      __builder.AddAttribute(86, "onclick",
+          EventCallback.Factory.Create<MouseEventArgs>(this, ClearSelection));
+      __builder.AddContent(87, "Clear");
+      __builder.CloseElement();
+      __builder.CloseElement();
+      __builder.AddMarkupContent(88, "\n            ");
+      __builder.OpenElement(89, "div");
+      __builder.AddAttribute(90, "class", "table-wrap");
+      __builder.OpenElement(91, "table");
+      __builder.AddAttribute(92, "class", "ranges");
+      __builder.AddMarkupContent(93, "<thead><tr><th scope=\"col\">Include</th>\n                            <th scope=\"col\">From</th>\n                            <th scope=\"col\">To</th>\n                            <th scope=\"col\" class=\"num\">Photos</th>\n                            <th scope=\"col\" class=\"num\">Videos</th>\n                            <th scope=\"col\" class=\"num\">Duplicates</th>\n                            <th scope=\"col\" class=\"num\">Size</th>\n                            <th scope=\"col\">Status</th></tr></thead>\n                    ");
+      __builder.OpenElement(94, "tbody");
+      foreach (var range in State.Ranges)
+      {
+        // Rows that are not Ready get the blocked style, a disabled checkbox, and the reason with
+        // a link back to step 1.
+        var ready = range.Status == RangeStatus.Ready;
+        __builder.OpenElement(95, "tr");
+        __builder.AddAttribute(96, "class", ready ? "" : "blocked");
+        __builder.OpenElement(97, "td");
+        __builder.OpenElement(98, "input");
+        __builder.AddAttribute(99, "type", "checkbox");
+        __builder.AddAttribute(100, "aria-label", "Include "
+            + range.From.ToString("yyyy-MM-dd") + " to "
+            + range.To.ToString("yyyy-MM-dd"));
+        // The ticked state comes from State.Included, not from the DOM, so shared selection
+        // changes show up here.
+        __builder.AddAttribute(101, "checked",
+            State.Included.Contains((range.From, range.To)));
+        __builder.AddAttribute(102, "disabled", !ready || _busy);
+        __builder.AddAttribute(103, "onchange",
+            EventCallback.Factory.Create<ChangeEventArgs>(this,
+                (ChangeEventArgs e) => Toggle(range, (bool)(e.Value ?? false))));
+        __builder.CloseElement();
+        __builder.CloseElement();
+        __builder.AddMarkupContent(104, "\n                                ");
+        __builder.OpenElement(105, "td");
+        __builder.AddContent(106, range.From.ToString("yyyy-MM-dd"));
+        __builder.CloseElement();
+        __builder.AddMarkupContent(107, "\n                                ");
+        __builder.OpenElement(108, "td");
+        __builder.AddContent(109, range.To.ToString("yyyy-MM-dd"));
+        __builder.CloseElement();
+        __builder.AddMarkupContent(110, "\n                                ");
+        __builder.OpenElement(111, "td");
+        __builder.AddAttribute(112, "class", "num");
+        __builder.AddContent(113, range.Photos.ToString("N0"));
+        __builder.CloseElement();
+        __builder.AddMarkupContent(114, "\n                                ");
+        __builder.OpenElement(115, "td");
+        __builder.AddAttribute(116, "class", "num");
+        __builder.AddContent(117, range.Videos.ToString("N0"));
+        __builder.CloseElement();
+        __builder.AddMarkupContent(118, "\n                                ");
+        __builder.OpenElement(119, "td");
+        __builder.AddAttribute(120, "class", "num");
+        __builder.AddContent(121, range.Duplicates.ToString("N0"));
+        __builder.CloseElement();
+        __builder.AddMarkupContent(122, "\n                                ");
+        __builder.OpenElement(123, "td");
+        __builder.AddAttribute(124, "class", "num");
+        __builder.AddContent(125, ByteFormatter.Format(range.SizeBytes, withBytes: false));
+        __builder.CloseElement();
+        __builder.AddMarkupContent(126, "\n                                ");
+        __builder.OpenElement(127, "td");
+        if (ready)
+        {
+          __builder.AddMarkupContent(128, "<span class=\"status-ready\">Ready</span>");
+        }
+        else
+        {
+          __builder.OpenElement(129, "span");
+          __builder.AddAttribute(130, "class", "status-blocked");
+          __builder.AddContent(131, range.BlockedReason());
+          __builder.CloseElement();
+          __builder.AddContent(132, " ");
+          __builder.AddMarkupContent(133, "<a href=\"/\">Step 1</a>");
+        }
+        __builder.CloseElement();
+        __builder.CloseElement();
+      }
+      __builder.CloseElement();
+      __builder.CloseElement();
+      __builder.CloseElement();
+      __builder.AddMarkupContent(134, "\n\n            ");
+      __builder.OpenElement(135, "div");
+      __builder.AddAttribute(136, "class", "folder-total");
+      __builder.AddMarkupContent(137, "\n                Selected: ");
+      // The range count comes from State.Included, while the photo, video and size totals come
+      // from the cached fields.
+      __builder.AddContent(138, State.Included.Count.ToString("N0"));
+      __builder.AddContent(139, " range");
+      __builder.AddContent(140, State.Included.Count == 1 ? "" : "s");
+      __builder.AddMarkupContent(141, ",\n                ");
+      __builder.AddContent(142, _selPhotos.ToString("N0"));
+      __builder.AddContent(143, " photos, ");
+      __builder.AddContent(144, _selVideos.ToString("N0"));
+      __builder.AddContent(145, " videos, ");
+      __builder.AddContent(146, ByteFormatter.Format(_selBytes, withBytes: false));
+      __builder.CloseElement();
+      __builder.AddMarkupContent(147, "\n\n            ");
+      __builder.OpenElement(148, "div");
+      __builder.AddAttribute(149, "class", "actions");
+      __builder.AddAttribute(150, "style", "margin-top:14px");
+      __builder.OpenElement(151, "button");
+      __builder.AddAttribute(152, "type", "button");
+      __builder.AddAttribute(153, "class", "btn btn-secondary");
+      // Export and Next need a non-empty selection and no running task.
+      __builder.AddAttribute(154, "disabled", _busy || State.Included.Count == 0);
+      __builder.AddAttribute(155, "onclick",
+          EventCallback.Factory.Create<MouseEventArgs>(this, ExportAsync));
+      __builder.AddContent(156, "Export CSV...");
+      __builder.CloseElement();
+      __builder.AddMarkupContent(157, "\n                ");
+      __builder.OpenElement(158, "button");
+      __builder.AddAttribute(159, "type", "button");
+      __builder.AddAttribute(160, "class", "btn");
+      __builder.AddAttribute(161, "disabled", _busy || State.Included.Count == 0);
+      __builder.AddAttribute(162, "onclick",
+          EventCallback.Factory.Create<MouseEventArgs>(this, NextAsync));
+      __builder.AddContent(163, "Next: clean up selected ranges");
+      __builder.CloseElement();
+      if (_busy)
+      {
+        __builder.OpenComponent<Spinner>(164);
+        __builder.AddComponentParameter(165, "Text", _busyText);
+        __builder.CloseComponent();
+      }
+      __builder.CloseElement();
+      __builder.CloseElement();
+    }
+    else if (State.RangesLoaded && State.SafeThrough != null)
+    {
+      __builder.AddMarkupContent(166, "<div class=\"card\">No ranges to show for this grouping.</div>");
+    }
+  }
+}
