@@ -710,7 +710,7 @@ public sealed class AppState
     public bool RangesIncludeScan { get; private set; }
     public string? RangesError { get; set; }
 
-    public RangeGrouping Grouping { get; set; } = RangeGrouping.OptimisedForDrives;
+    public RangeGrouping Grouping { get; set; } = RangeGrouping.Month;
 
     public IReadOnlyList<DateRange> Ranges { get; private set; } = Array.Empty<DateRange>();
 
@@ -791,8 +791,8 @@ public sealed class AppState
             RangesLoaded = true;
             RangesIncludeScan = scan is not null;
 
-            // A range that is gone or no longer needs copying must not stay ticked.
-            Included.RemoveWhere(k => !ranges.Any(r => r.From == k.Item1 && r.To == k.Item2 && r.Status == RangeStatus.NeedsCopy));
+            // A range that is gone or no longer ready must not stay ticked.
+            Included.RemoveWhere(k => !ranges.Any(r => r.From == k.Item1 && r.To == k.Item2 && r.Status == RangeStatus.Ready));
         }
         catch (Exception ex)
         {

@@ -11,7 +11,7 @@ namespace PhotoSafe.App;
 // UI-framework-free; Presentation talks to it through IFolderPicker.
 public sealed class WpfFolderPicker : IFolderPicker
 {
-    public string? Pick(string title, string startFolder)
+    public string? Pick(string title, string? startFolder)
     {
         var dlg = new OpenFolderDialog
         {

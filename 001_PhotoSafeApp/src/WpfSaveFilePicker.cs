@@ -14,7 +14,7 @@ namespace PhotoSafe.App;
 // as the folder picker). Presentation reaches it through an interface.
 public sealed class WpfSaveFilePicker : ISaveFilePicker
 {
-    public string? PickCsv(string title, string defaultFileName, string startFolder)
+    public string? PickCsv(string title, string defaultFileName, string? startFolder)
     {
         // AddExtension with DefaultExt appends .csv when the typed name has none, and
         // OverwritePrompt asks before an existing file is replaced.

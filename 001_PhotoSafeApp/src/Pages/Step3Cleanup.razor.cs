@@ -347,11 +347,11 @@ public sealed class Step3Cleanup : ComponentBase, IDisposable
         }
 
         var outcome = row.Outcome;
-        // NoCount is shown muted, Match in the ready style, and every other kind in the blocked
+        // NotEntered is shown muted, Match in the ready style, and every other kind in the blocked
         // style.
         string cssClass = outcome.Kind switch
         {
-            CleanupCompare.NoCount => "muted",
+            CleanupCompare.NotEntered => "muted",
             CleanupCompare.Match => "status-ready",
             _ => "status-blocked",
         };

@@ -1,7 +1,6 @@
 /*
  * Record of one date range's totals. Its status is worked out on each read from the pending,
- * failed and not-copied counts. The file also holds the enums for status and for the grouping
- * choice.
+ * failed and not-copied counts.
  */
 namespace PhotoSafe.Core.Ranges;
 
@@ -36,7 +35,3 @@ public sealed record DateRange(
         return parts.Count == 0 ? "Ready" : "Blocked: " + string.Join(", ", parts);
     }
 }
-
-public enum RangeStatus { Ready, Blocked }
-
-public enum RangeGrouping { Annual, Monthly, Custom, AllSafe }

@@ -27,7 +27,7 @@ public static class RangeBuilder
 
     /// <param name="summaries">Per-day counts by media type and status.</param>
     /// <param name="notCopiedDays">Days on the phone with no catalog row yet (they block too).</param>
-    /// <param name="grouping">Annual splits at year boundaries, Custom uses customFrom/customTo, anything else splits at month boundaries.</param>
+    /// <param name="grouping">Year splits at year boundaries, Custom uses customFrom/customTo, anything else splits at month boundaries.</param>
     public static IReadOnlyList<DateRange> Build(
         IReadOnlyCollection<DaySummary> summaries,
         IEnumerable<DateOnly> notCopiedDays,
@@ -48,7 +48,7 @@ public static class RangeBuilder
         var windows = new List<(DateOnly From, DateOnly To)>();
         switch (grouping)
         {
-            case RangeGrouping.Annual:
+            case RangeGrouping.Year:
                 // First day 2022-06-01 and safe-through 2024-03-09 give windows for 2022, 2023 and
                 // 2024, which are later cut to 2022-06-01..2022-12-31 and 2024-01-01..2024-03-09.
                 for (var y = firstDay.Year; y <= safeThrough.Value.Year; y++)
@@ -59,7 +59,7 @@ public static class RangeBuilder
                 if (customFrom is null || customTo is null || ValidateCustom(customFrom, customTo, safeThrough) is not null) return [];
                 windows.Add((customFrom.Value, customTo.Value));
                 break;
-            // Monthly, AllSafe and any other value land here, with one window per month from the
+            // Month and any other value land here, with one window per month from the
             // first day's month.
             default:
                 for (var m = new DateOnly(firstDay.Year, firstDay.Month, 1); m <= safeThrough.Value; m = m.AddMonths(1))
