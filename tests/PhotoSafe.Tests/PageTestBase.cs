@@ -11,6 +11,7 @@ namespace PhotoSafe.Tests;
 /// </summary>
 public abstract class PageTestBase : BunitContext
 {
+    protected static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
     protected readonly TempFolder Temp = new();
     protected readonly Pickers Picked;
     private AppState? _state;
@@ -36,7 +37,8 @@ public abstract class PageTestBase : BunitContext
         State.ChooseSsdFolder(Temp.Ssd);
         await State.ScanAsync();
         State.StartCopy();
-        while (State.CopyRunning || State.Scanning || State.LastResult is null) await Task.Delay(20);
+        using var timeout = new CancellationTokenSource(Wait);
+        while (State.CopyRunning || State.Scanning || State.LastResult is null) await Task.Delay(20, timeout.Token);
     }
 
     protected override void Dispose(bool disposing)

@@ -9,8 +9,6 @@ namespace PhotoSafe.Tests;
 
 public sealed class PageTests : PageTestBase
 {
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
-
     private static void Click(IRenderedComponent<IComponent> cut, string text, int index = 0) =>
         cut.FindAll("button").Where(b => b.TextContent.Trim() == text).ElementAt(index).Click();
 
