@@ -671,12 +671,13 @@ public sealed class AppState
                 return;
             }
             Stopping = true;
-        }
 
-        // The gate is opened first, so a copy waiting at the pause switch is released and can
-        // reach the cancelled token.
-        Gate.Resume();
-        _copyCts?.Cancel();
+            // The gate is opened first, so a copy waiting at the pause switch is released and can
+            // reach the cancelled token. Cancel runs under the lock, so the copy's finally block
+            // cannot dispose the token source between the check and the call.
+            Gate.Resume();
+            _copyCts?.Cancel();
+        }
         Raise();
     }
 

@@ -66,6 +66,26 @@ public sealed class PageTests : PageTestBase
     }
 
     [Fact]
+    public async Task Step2_locks_the_grouping_while_the_selection_is_saved()
+    {
+        Temp.AddPhoneFile("DCIM/Camera/IMG_20240110_100000.jpg", "january");
+        Temp.AddPhoneFile("DCIM/Camera/IMG_20240315_100000.jpg", "march");
+        await CopyPhoneToSsd();
+        IRenderedComponent<IComponent> cut = Render<Step2Ranges>();
+        cut.WaitForAssertion(() => Assert.Single(State.Ranges), Wait);
+        Click(cut, "Select all ready");
+        using var holder = State.Catalog!.Connect();
+        using (var begin = holder.CreateCommand()) { begin.CommandText = "BEGIN EXCLUSIVE"; begin.ExecuteNonQuery(); }
+
+        Click(cut, "Next: clean up selected ranges");
+        cut.WaitForAssertion(() => Assert.Contains("Saving the selected ranges...", cut.Markup), Wait);
+        Assert.All(cut.FindAll("input[type=radio]").Append(cut.FindAll("button").Single(b => b.TextContent.Trim() == "Refresh")), e => Assert.True(e.HasAttribute("disabled")));
+        holder.Close();
+
+        cut.WaitForAssertion(() => Assert.EndsWith("/cleanup", Services.GetRequiredService<NavigationManager>().Uri), Wait);
+    }
+
+    [Fact]
     public async Task Step3_compares_the_google_count_and_marks_the_range_deleted()
     {
         Temp.AddPhoneFile("DCIM/Camera/IMG_20240110_100000.jpg", "january");

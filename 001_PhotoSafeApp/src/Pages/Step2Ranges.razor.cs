@@ -41,8 +41,8 @@ public class Step2Ranges : ComponentBase, IDisposable
   private string? _error;
   private string? _notice;
   /// <summary>
-  /// True while an export or save runs. It disables the row checkboxes and action buttons and shows
-  /// the spinner with _busyText.
+  /// True while an export or save runs. It disables the grouping, the row checkboxes and action
+  /// buttons and shows the spinner with _busyText.
   /// </summary>
   private bool _busy;
   private string _busyText = string.Empty;
@@ -294,8 +294,8 @@ public class Step2Ranges : ComponentBase, IDisposable
       __builder.AddAttribute(22, "name", "grouping");
       __builder.AddAttribute(23, "checked", State.Grouping == option);
       // Radios are disabled during a load so a second grouping change cannot start an overlapping
-      // load.
-      __builder.AddAttribute(24, "disabled", State.LoadingRanges);
+      // load, and during an export or save so the selection being written is not cleared.
+      __builder.AddAttribute(24, "disabled", State.LoadingRanges || _busy);
       __builder.AddAttribute(25, "onchange",
           EventCallback.Factory.Create<ChangeEventArgs>(this, () => ChooseGrouping(option)));
       __builder.CloseElement();
@@ -346,7 +346,7 @@ public class Step2Ranges : ComponentBase, IDisposable
       __builder.OpenElement(48, "button");
       __builder.AddAttribute(49, "type", "button");
       __builder.AddAttribute(50, "class", "btn btn-secondary");
-      __builder.AddAttribute(51, "disabled", State.LoadingRanges);
+      __builder.AddAttribute(51, "disabled", State.LoadingRanges || _busy);
       __builder.AddAttribute(52, "onclick",
           EventCallback.Factory.Create<MouseEventArgs>(this, ApplyCustomAsync));
       __builder.AddContent(53, "Apply");
@@ -382,7 +382,7 @@ public class Step2Ranges : ComponentBase, IDisposable
     __builder.OpenElement(64, "button");
     __builder.AddAttribute(65, "type", "button");
     __builder.AddAttribute(66, "class", "btn btn-secondary btn-small");
-    __builder.AddAttribute(67, "disabled", State.LoadingRanges);
+    __builder.AddAttribute(67, "disabled", State.LoadingRanges || _busy);
     // Reloads without clearing the selection, so ticks keyed by dates survive when the same ranges
     // come back.
     __builder.AddAttribute(68, "onclick",

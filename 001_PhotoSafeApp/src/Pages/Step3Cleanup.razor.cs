@@ -269,6 +269,9 @@ public sealed class Step3Cleanup : ComponentBase, IDisposable
         // onchange fires when the value is committed, not on each keystroke. The raw text goes to
         // SaveCountAsync, which does all the parsing.
         builder.AddAttribute(24, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => SaveCountAsync(row, e.Value?.ToString())));
+        // The renderer then tracks the typed text as the box's value, so a reload that puts the
+        // same stored count back still reaches the box.
+        builder.SetUpdatesAttributeName("value");
         builder.CloseElement();
         builder.CloseElement();
         builder.AddMarkupContent(25, CellGap);
