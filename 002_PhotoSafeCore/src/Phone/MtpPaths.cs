@@ -26,8 +26,10 @@ public static class MtpPaths
     {
         var root = storageRoot.Trim('\\');
         var normalized = fullName.Replace('/', '\\').Trim('\\');
-        // The root is stripped only when a backslash follows it. So "\Internal" alone returns
-        // "Internal", and a path under another root comes back whole, minus its outer slashes.
+        // The root is stripped only when a backslash follows it or it stands alone. So "\Internal"
+        // alone returns "", and a path under another root comes back whole, minus its outer slashes.
+        if (root.Length > 0 && normalized.Equals(root, StringComparison.OrdinalIgnoreCase))
+            return "";
         if (root.Length > 0 && normalized.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase))
             return normalized[(root.Length + 1)..];
         return normalized;
