@@ -59,30 +59,15 @@ public sealed class PageTests : PageTestBase
         Click(cut, "Export CSV...");
         cut.WaitForAssertion(() => Assert.Contains("Saved 1 range to", cut.Markup), Wait);
         Assert.Contains("2024-01-10,2024-01-31,1,0,7,Ready,0", File.ReadAllText(Picked.CsvPath));
-        Click(cut, "Next: clean up selected ranges");
-
-        cut.WaitForAssertion(() => Assert.EndsWith("/cleanup", Services.GetRequiredService<NavigationManager>().Uri), Wait);
-        Assert.Equal((new DateOnly(2024, 1, 10), 1), new CleanupRepository(State.Catalog!).List().Select(r => (r.FromDate, r.OnSsdCount)).Single());
-    }
-
-    [Fact]
-    public async Task Step2_locks_the_grouping_while_the_selection_is_saved()
-    {
-        Temp.AddPhoneFile("DCIM/Camera/IMG_20240110_100000.jpg", "january");
-        Temp.AddPhoneFile("DCIM/Camera/IMG_20240315_100000.jpg", "march");
-        await CopyPhoneToSsd();
-        IRenderedComponent<IComponent> cut = Render<Step2Ranges>();
-        cut.WaitForAssertion(() => Assert.Single(State.Ranges), Wait);
-        Click(cut, "Select all ready");
         using var holder = State.Catalog!.Connect();
         using (var begin = holder.CreateCommand()) { begin.CommandText = "BEGIN EXCLUSIVE"; begin.ExecuteNonQuery(); }
-
         Click(cut, "Next: clean up selected ranges");
         cut.WaitForAssertion(() => Assert.Contains("Saving the selected ranges...", cut.Markup), Wait);
         Assert.All(cut.FindAll("input[type=radio]").Append(cut.FindAll("button").Single(b => b.TextContent.Trim() == "Refresh")), e => Assert.True(e.HasAttribute("disabled")));
         holder.Close();
 
         cut.WaitForAssertion(() => Assert.EndsWith("/cleanup", Services.GetRequiredService<NavigationManager>().Uri), Wait);
+        Assert.Equal((new DateOnly(2024, 1, 10), 1), new CleanupRepository(State.Catalog!).List().Select(r => (r.FromDate, r.OnSsdCount)).Single());
     }
 
     [Fact]
