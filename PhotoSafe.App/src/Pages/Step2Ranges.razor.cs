@@ -238,317 +238,317 @@ public class Step2Ranges : ComponentBase, IDisposable
   /// Sequence numbers are fixed constants, and inside loops the same numbers repeat each iteration,
   /// which is how Blazor's diffing expects them.
   /// </summary>
-  protected override void BuildRenderTree(RenderTreeBuilder __builder)
+  protected override void BuildRenderTree(RenderTreeBuilder builder)
   {
-    __builder.AddMarkupContent(0, "<div class=\"step-header\"><div class=\"step-of\">Step 2 of 3</div>\n    <h1>Verified date ranges</h1>\n    <p>Whole-day date ranges where every item is verified on the SSD. Tick the ranges you want to clean up in Google Photos.</p></div>\n\n");
-    __builder.OpenComponent<AlertCard>(1);
-    __builder.AddComponentParameter(2, "Message", _error);
-    __builder.AddComponentParameter(3, "OnDismiss",
+    builder.AddMarkupContent(0, "<div class=\"step-header\"><div class=\"step-of\">Step 2 of 3</div>\n    <h1>Verified date ranges</h1>\n    <p>Whole-day date ranges where every item is verified on the SSD. Tick the ranges you want to clean up in Google Photos.</p></div>\n\n");
+    builder.OpenComponent<AlertCard>(1);
+    builder.AddComponentParameter(2, "Message", _error);
+    builder.AddComponentParameter(3, "OnDismiss",
         EventCallback.Factory.Create(this, DismissError));
-    __builder.CloseComponent();
-    __builder.AddMarkupContent(4, "\n");
+    builder.CloseComponent();
+    builder.AddMarkupContent(4, "\n");
     // Shows load failures from AppState, which survive navigation because they live in shared
     // state.
-    __builder.OpenComponent<AlertCard>(5);
-    __builder.AddComponentParameter(6, "Message", State.RangesError);
-    __builder.AddComponentParameter(7, "OnDismiss",
+    builder.OpenComponent<AlertCard>(5);
+    builder.AddComponentParameter(6, "Message", State.RangesError);
+    builder.AddComponentParameter(7, "OnDismiss",
         EventCallback.Factory.Create(this, DismissRangesError));
-    __builder.CloseComponent();
+    builder.CloseComponent();
 
     if (_notice != null)
     {
-      __builder.OpenElement(8, "div");
-      __builder.AddAttribute(9, "class", "panel ok");
-      __builder.AddAttribute(10, "role", "status");
-      __builder.AddContent(11, _notice);
-      __builder.CloseElement();
+      builder.OpenElement(8, "div");
+      builder.AddAttribute(9, "class", "panel ok");
+      builder.AddAttribute(10, "role", "status");
+      builder.AddContent(11, _notice);
+      builder.CloseElement();
     }
 
     // Without a catalog, the early return leaves only the header, the alerts and any notice on the
     // page.
     if (State.Catalog == null)
     {
-      __builder.AddMarkupContent(12, "<div class=\"card\"><p>The SSD folder is not chosen (or the SSD is not plugged in). <a href=\"/\">Go to Step 1</a> and choose the To folder.</p></div>");
+      builder.AddMarkupContent(12, "<div class=\"card\"><p>The SSD folder is not chosen (or the SSD is not plugged in). <a href=\"/\">Go to Step 1</a> and choose the To folder.</p></div>");
       return;
     }
 
     // Shown only after a load, when the loaded ranges were built without phone scan data.
     if (!State.RangesIncludeScan && State.RangesLoaded)
     {
-      __builder.AddMarkupContent(13, "<div class=\"panel warn\" role=\"note\">\n            PhotoSafe has not looked at the phone since it started. <a href=\"/\">Scan the phone in Step 1</a> so ranges can include photos that are not copied yet.\n        </div>");
+      builder.AddMarkupContent(13, "<div class=\"panel warn\" role=\"note\">\n            PhotoSafe has not looked at the phone since it started. <a href=\"/\">Scan the phone in Step 1</a> so ranges can include photos that are not copied yet.\n        </div>");
     }
 
-    __builder.OpenElement(14, "div");
-    __builder.AddAttribute(15, "class", "card");
-    __builder.AddMarkupContent(16, "<h2>Group by</h2>\n        ");
-    __builder.OpenElement(17, "div");
-    __builder.AddAttribute(18, "class", "options inline");
+    builder.OpenElement(14, "div");
+    builder.AddAttribute(15, "class", "card");
+    builder.AddMarkupContent(16, "<h2>Group by</h2>\n        ");
+    builder.OpenElement(17, "div");
+    builder.AddAttribute(18, "class", "options inline");
     // Each iteration gets its own option variable, so every radio's handler chooses its own
     // grouping.
     foreach (var option in new[] {
         RangeGrouping.Month, RangeGrouping.Year, RangeGrouping.Custom })
     {
-      __builder.OpenElement(19, "label");
-      __builder.OpenElement(20, "input");
-      __builder.AddAttribute(21, "type", "radio");
-      __builder.AddAttribute(22, "name", "grouping");
-      __builder.AddAttribute(23, "checked", State.Grouping == option);
+      builder.OpenElement(19, "label");
+      builder.OpenElement(20, "input");
+      builder.AddAttribute(21, "type", "radio");
+      builder.AddAttribute(22, "name", "grouping");
+      builder.AddAttribute(23, "checked", State.Grouping == option);
       // Radios are disabled during a load so a second grouping change cannot start an overlapping
       // load, and during an export or save so the selection being written is not cleared.
-      __builder.AddAttribute(24, "disabled", State.LoadingRanges || _busy);
-      __builder.AddAttribute(25, "onchange",
+      builder.AddAttribute(24, "disabled", State.LoadingRanges || _busy);
+      builder.AddAttribute(25, "onchange",
           EventCallback.Factory.Create<ChangeEventArgs>(this, () => ChooseGrouping(option)));
-      __builder.CloseElement();
-      __builder.AddMarkupContent(26, "\n                    ");
+      builder.CloseElement();
+      builder.AddMarkupContent(26, "\n                    ");
       // Writes the enum value's name as the label text, for example "Month".
-      __builder.AddContent(27, option);
-      __builder.CloseElement();
+      builder.AddContent(27, option);
+      builder.CloseElement();
     }
-    __builder.CloseElement();
+    builder.CloseElement();
 
     if (State.Grouping == RangeGrouping.Custom)
     {
-      __builder.OpenElement(28, "div");
-      __builder.AddAttribute(29, "class", "row");
-      __builder.AddMarkupContent(30, "<label class=\"label\" for=\"custom-from\">From</label>\n                ");
-      __builder.OpenElement(31, "input");
-      __builder.AddAttribute(32, "id", "custom-from");
-      __builder.AddAttribute(33, "type", "date");
+      builder.OpenElement(28, "div");
+      builder.AddAttribute(29, "class", "row");
+      builder.AddMarkupContent(30, "<label class=\"label\" for=\"custom-from\">From</label>\n                ");
+      builder.OpenElement(31, "input");
+      builder.AddAttribute(32, "id", "custom-from");
+      builder.AddAttribute(33, "type", "date");
       // When nothing is verified, SafeThrough is null and so is MaxDate.
-      __builder.AddAttribute(34, "max", MaxDate);
-      __builder.AddAttribute(35, "disabled", State.LoadingRanges);
-      __builder.AddAttribute(36, "value", BindConverter.FormatValue(
+      builder.AddAttribute(34, "max", MaxDate);
+      builder.AddAttribute(35, "disabled", State.LoadingRanges);
+      builder.AddAttribute(36, "value", BindConverter.FormatValue(
           State.CustomFrom, "yyyy-MM-dd", CultureInfo.InvariantCulture));
       // The binder parses yyyy-MM-dd with the invariant culture and only stores the value. The
       // ranges change only when Apply is pressed.
-      __builder.AddAttribute(37, "onchange", EventCallback.Factory.CreateBinder(this,
+      builder.AddAttribute(37, "onchange", EventCallback.Factory.CreateBinder(this,
           value => State.CustomFrom = value, State.CustomFrom,
           "yyyy-MM-dd", CultureInfo.InvariantCulture));
       // Tells the renderer that the binder keeps the value attribute in step with what the user
       // types.
-      __builder.SetUpdatesAttributeName("value");
-      __builder.CloseElement();
-      __builder.AddMarkupContent(38, "\n                ");
-      __builder.AddMarkupContent(39, "<label class=\"label\" for=\"custom-to\">To</label>\n                ");
-      __builder.OpenElement(40, "input");
-      __builder.AddAttribute(41, "id", "custom-to");
-      __builder.AddAttribute(42, "type", "date");
-      __builder.AddAttribute(43, "max", MaxDate);
-      __builder.AddAttribute(44, "disabled", State.LoadingRanges);
-      __builder.AddAttribute(45, "value", BindConverter.FormatValue(
+      builder.SetUpdatesAttributeName("value");
+      builder.CloseElement();
+      builder.AddMarkupContent(38, "\n                ");
+      builder.AddMarkupContent(39, "<label class=\"label\" for=\"custom-to\">To</label>\n                ");
+      builder.OpenElement(40, "input");
+      builder.AddAttribute(41, "id", "custom-to");
+      builder.AddAttribute(42, "type", "date");
+      builder.AddAttribute(43, "max", MaxDate);
+      builder.AddAttribute(44, "disabled", State.LoadingRanges);
+      builder.AddAttribute(45, "value", BindConverter.FormatValue(
           State.CustomTo, "yyyy-MM-dd", CultureInfo.InvariantCulture));
-      __builder.AddAttribute(46, "onchange", EventCallback.Factory.CreateBinder(this,
+      builder.AddAttribute(46, "onchange", EventCallback.Factory.CreateBinder(this,
           value => State.CustomTo = value, State.CustomTo,
           "yyyy-MM-dd", CultureInfo.InvariantCulture));
-      __builder.SetUpdatesAttributeName("value");
-      __builder.CloseElement();
-      __builder.AddMarkupContent(47, "\n                ");
-      __builder.OpenElement(48, "button");
-      __builder.AddAttribute(49, "type", "button");
-      __builder.AddAttribute(50, "class", "btn btn-secondary");
-      __builder.AddAttribute(51, "disabled", State.LoadingRanges || _busy);
-      __builder.AddAttribute(52, "onclick",
+      builder.SetUpdatesAttributeName("value");
+      builder.CloseElement();
+      builder.AddMarkupContent(47, "\n                ");
+      builder.OpenElement(48, "button");
+      builder.AddAttribute(49, "type", "button");
+      builder.AddAttribute(50, "class", "btn btn-secondary");
+      builder.AddAttribute(51, "disabled", State.LoadingRanges || _busy);
+      builder.AddAttribute(52, "onclick",
           EventCallback.Factory.Create<MouseEventArgs>(this, ApplyCustomAsync));
-      __builder.AddContent(53, "Apply");
-      __builder.CloseElement();
-      __builder.CloseElement();
+      builder.AddContent(53, "Apply");
+      builder.CloseElement();
+      builder.CloseElement();
     }
 
-    __builder.OpenElement(54, "div");
-    __builder.AddAttribute(55, "class", "row");
+    builder.OpenElement(54, "div");
+    builder.AddAttribute(55, "class", "row");
     // Loading takes priority, then the safe-through date, then a nothing-verified message that
     // appears only after a load with no SafeThrough. Before any load, only the Refresh button
     // shows.
     if (State.LoadingRanges)
     {
-      __builder.OpenComponent<Spinner>(56);
-      __builder.AddComponentParameter(57, "Text", "Reading the catalog...");
-      __builder.CloseComponent();
+      builder.OpenComponent<Spinner>(56);
+      builder.AddComponentParameter(57, "Text", "Reading the catalog...");
+      builder.CloseComponent();
     }
     else if (State.SafeThrough is { } through)
     {
-      __builder.OpenElement(58, "span");
-      __builder.AddContent(59, "Safe through ");
-      __builder.OpenElement(60, "strong");
-      __builder.AddContent(61, through.ToString("d MMMM yyyy"));
-      __builder.CloseElement();
-      __builder.AddContent(62, ": the newest day is left out because more photos may still arrive that day.");
-      __builder.CloseElement();
+      builder.OpenElement(58, "span");
+      builder.AddContent(59, "Safe through ");
+      builder.OpenElement(60, "strong");
+      builder.AddContent(61, through.ToString("d MMMM yyyy"));
+      builder.CloseElement();
+      builder.AddContent(62, ": the newest day is left out because more photos may still arrive that day.");
+      builder.CloseElement();
     }
     else if (State.RangesLoaded)
     {
-      __builder.AddMarkupContent(63, "<span>Nothing is verified yet. <a href=\"/\">Copy from the phone in Step 1</a>.</span>");
+      builder.AddMarkupContent(63, "<span>Nothing is verified yet. <a href=\"/\">Copy from the phone in Step 1</a>.</span>");
     }
-    __builder.OpenElement(64, "button");
-    __builder.AddAttribute(65, "type", "button");
-    __builder.AddAttribute(66, "class", "btn btn-secondary btn-small");
-    __builder.AddAttribute(67, "disabled", State.LoadingRanges || _busy);
+    builder.OpenElement(64, "button");
+    builder.AddAttribute(65, "type", "button");
+    builder.AddAttribute(66, "class", "btn btn-secondary btn-small");
+    builder.AddAttribute(67, "disabled", State.LoadingRanges || _busy);
     // Reloads without clearing the selection, so ticks keyed by dates survive when the same ranges
     // come back.
-    __builder.AddAttribute(68, "onclick",
+    builder.AddAttribute(68, "onclick",
         EventCallback.Factory.Create<MouseEventArgs>(this, State.LoadRangesAsync));
-    __builder.AddContent(69, "Refresh");
-    __builder.CloseElement();
-    __builder.CloseElement();
-    __builder.CloseElement();
+    builder.AddContent(69, "Refresh");
+    builder.CloseElement();
+    builder.CloseElement();
+    builder.CloseElement();
 
     // The table and its actions show only when at least one range exists.
     if (State.Ranges.Count > 0)
     {
-      __builder.OpenElement(70, "div");
-      __builder.AddAttribute(71, "class", "card");
-      __builder.AddMarkupContent(72, "<h2>Ranges</h2>\n            ");
-      __builder.OpenElement(73, "div");
-      __builder.AddAttribute(74, "class", "actions");
-      __builder.OpenElement(75, "button");
-      __builder.AddAttribute(76, "type", "button");
-      __builder.AddAttribute(77, "class", "btn btn-secondary btn-small");
-      __builder.AddAttribute(78, "disabled", State.LoadingRanges || _busy);
-      __builder.AddAttribute(79, "onclick",
+      builder.OpenElement(70, "div");
+      builder.AddAttribute(71, "class", "card");
+      builder.AddMarkupContent(72, "<h2>Ranges</h2>\n            ");
+      builder.OpenElement(73, "div");
+      builder.AddAttribute(74, "class", "actions");
+      builder.OpenElement(75, "button");
+      builder.AddAttribute(76, "type", "button");
+      builder.AddAttribute(77, "class", "btn btn-secondary btn-small");
+      builder.AddAttribute(78, "disabled", State.LoadingRanges || _busy);
+      builder.AddAttribute(79, "onclick",
           EventCallback.Factory.Create<MouseEventArgs>(this, SelectAllReady));
-      __builder.AddContent(80, "Select all ready");
-      __builder.CloseElement();
-      __builder.AddMarkupContent(81, "\n                ");
-      __builder.OpenElement(82, "button");
-      __builder.AddAttribute(83, "type", "button");
-      __builder.AddAttribute(84, "class", "btn btn-secondary btn-small");
+      builder.AddContent(80, "Select all ready");
+      builder.CloseElement();
+      builder.AddMarkupContent(81, "\n                ");
+      builder.OpenElement(82, "button");
+      builder.AddAttribute(83, "type", "button");
+      builder.AddAttribute(84, "class", "btn btn-secondary btn-small");
       // Clear is also disabled when nothing is selected, since it would have no effect.
-      __builder.AddAttribute(85, "disabled", State.LoadingRanges || _busy
+      builder.AddAttribute(85, "disabled", State.LoadingRanges || _busy
           || State.Included.Count == 0);
-      __builder.AddAttribute(86, "onclick",
+      builder.AddAttribute(86, "onclick",
           EventCallback.Factory.Create<MouseEventArgs>(this, ClearSelection));
-      __builder.AddContent(87, "Clear");
-      __builder.CloseElement();
-      __builder.CloseElement();
-      __builder.AddMarkupContent(88, "\n            ");
-      __builder.OpenElement(89, "div");
-      __builder.AddAttribute(90, "class", "table-wrap");
-      __builder.OpenElement(91, "table");
-      __builder.AddAttribute(92, "class", "ranges");
-      __builder.AddMarkupContent(93, "<thead><tr><th scope=\"col\">Include</th>\n                            <th scope=\"col\">From</th>\n                            <th scope=\"col\">To</th>\n                            <th scope=\"col\" class=\"num\">Photos</th>\n                            <th scope=\"col\" class=\"num\">Videos</th>\n                            <th scope=\"col\" class=\"num\">Duplicates</th>\n                            <th scope=\"col\" class=\"num\">Size</th>\n                            <th scope=\"col\">Status</th></tr></thead>\n                    ");
-      __builder.OpenElement(94, "tbody");
+      builder.AddContent(87, "Clear");
+      builder.CloseElement();
+      builder.CloseElement();
+      builder.AddMarkupContent(88, "\n            ");
+      builder.OpenElement(89, "div");
+      builder.AddAttribute(90, "class", "table-wrap");
+      builder.OpenElement(91, "table");
+      builder.AddAttribute(92, "class", "ranges");
+      builder.AddMarkupContent(93, "<thead><tr><th scope=\"col\">Include</th>\n                            <th scope=\"col\">From</th>\n                            <th scope=\"col\">To</th>\n                            <th scope=\"col\" class=\"num\">Photos</th>\n                            <th scope=\"col\" class=\"num\">Videos</th>\n                            <th scope=\"col\" class=\"num\">Duplicates</th>\n                            <th scope=\"col\" class=\"num\">Size</th>\n                            <th scope=\"col\">Status</th></tr></thead>\n                    ");
+      builder.OpenElement(94, "tbody");
       foreach (var range in State.Ranges)
       {
         // Rows that are not Ready get the blocked style, a disabled checkbox, and the reason with
         // a link back to step 1.
         var ready = range.Status == RangeStatus.Ready;
-        __builder.OpenElement(95, "tr");
-        __builder.AddAttribute(96, "class", ready ? "" : "blocked");
-        __builder.OpenElement(97, "td");
-        __builder.OpenElement(98, "input");
-        __builder.AddAttribute(99, "type", "checkbox");
-        __builder.AddAttribute(100, "aria-label", "Include "
+        builder.OpenElement(95, "tr");
+        builder.AddAttribute(96, "class", ready ? "" : "blocked");
+        builder.OpenElement(97, "td");
+        builder.OpenElement(98, "input");
+        builder.AddAttribute(99, "type", "checkbox");
+        builder.AddAttribute(100, "aria-label", "Include "
             + range.From.ToString("yyyy-MM-dd") + " to "
             + range.To.ToString("yyyy-MM-dd"));
         // The ticked state comes from State.Included, not from the DOM, so shared selection
         // changes show up here.
-        __builder.AddAttribute(101, "checked",
+        builder.AddAttribute(101, "checked",
             State.Included.Contains((range.From, range.To)));
-        __builder.AddAttribute(102, "disabled", !ready || _busy);
-        __builder.AddAttribute(103, "onchange",
+        builder.AddAttribute(102, "disabled", !ready || _busy);
+        builder.AddAttribute(103, "onchange",
             EventCallback.Factory.Create<ChangeEventArgs>(this,
                 (ChangeEventArgs e) => Toggle(range, (bool)(e.Value ?? false))));
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.AddMarkupContent(104, "\n                                ");
-        __builder.OpenElement(105, "td");
-        __builder.AddContent(106, range.From.ToString("yyyy-MM-dd"));
-        __builder.CloseElement();
-        __builder.AddMarkupContent(107, "\n                                ");
-        __builder.OpenElement(108, "td");
-        __builder.AddContent(109, range.To.ToString("yyyy-MM-dd"));
-        __builder.CloseElement();
-        __builder.AddMarkupContent(110, "\n                                ");
-        __builder.OpenElement(111, "td");
-        __builder.AddAttribute(112, "class", "num");
-        __builder.AddContent(113, range.Photos.ToString("N0"));
-        __builder.CloseElement();
-        __builder.AddMarkupContent(114, "\n                                ");
-        __builder.OpenElement(115, "td");
-        __builder.AddAttribute(116, "class", "num");
-        __builder.AddContent(117, range.Videos.ToString("N0"));
-        __builder.CloseElement();
-        __builder.AddMarkupContent(118, "\n                                ");
-        __builder.OpenElement(119, "td");
-        __builder.AddAttribute(120, "class", "num");
-        __builder.AddContent(121, range.Duplicates.ToString("N0"));
-        __builder.CloseElement();
-        __builder.AddMarkupContent(122, "\n                                ");
-        __builder.OpenElement(123, "td");
-        __builder.AddAttribute(124, "class", "num");
-        __builder.AddContent(125, ByteFormatter.Format(range.SizeBytes, withBytes: false));
-        __builder.CloseElement();
-        __builder.AddMarkupContent(126, "\n                                ");
-        __builder.OpenElement(127, "td");
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.AddMarkupContent(104, "\n                                ");
+        builder.OpenElement(105, "td");
+        builder.AddContent(106, range.From.ToString("yyyy-MM-dd"));
+        builder.CloseElement();
+        builder.AddMarkupContent(107, "\n                                ");
+        builder.OpenElement(108, "td");
+        builder.AddContent(109, range.To.ToString("yyyy-MM-dd"));
+        builder.CloseElement();
+        builder.AddMarkupContent(110, "\n                                ");
+        builder.OpenElement(111, "td");
+        builder.AddAttribute(112, "class", "num");
+        builder.AddContent(113, range.Photos.ToString("N0"));
+        builder.CloseElement();
+        builder.AddMarkupContent(114, "\n                                ");
+        builder.OpenElement(115, "td");
+        builder.AddAttribute(116, "class", "num");
+        builder.AddContent(117, range.Videos.ToString("N0"));
+        builder.CloseElement();
+        builder.AddMarkupContent(118, "\n                                ");
+        builder.OpenElement(119, "td");
+        builder.AddAttribute(120, "class", "num");
+        builder.AddContent(121, range.Duplicates.ToString("N0"));
+        builder.CloseElement();
+        builder.AddMarkupContent(122, "\n                                ");
+        builder.OpenElement(123, "td");
+        builder.AddAttribute(124, "class", "num");
+        builder.AddContent(125, ByteFormatter.Format(range.SizeBytes, withBytes: false));
+        builder.CloseElement();
+        builder.AddMarkupContent(126, "\n                                ");
+        builder.OpenElement(127, "td");
         if (ready)
         {
-          __builder.AddMarkupContent(128, "<span class=\"status-ready\">Ready</span>");
+          builder.AddMarkupContent(128, "<span class=\"status-ready\">Ready</span>");
         }
         else
         {
-          __builder.OpenElement(129, "span");
-          __builder.AddAttribute(130, "class", "status-blocked");
-          __builder.AddContent(131, range.BlockedReason());
-          __builder.CloseElement();
-          __builder.AddContent(132, " ");
-          __builder.AddMarkupContent(133, "<a href=\"/\">Step 1</a>");
+          builder.OpenElement(129, "span");
+          builder.AddAttribute(130, "class", "status-blocked");
+          builder.AddContent(131, range.BlockedReason());
+          builder.CloseElement();
+          builder.AddContent(132, " ");
+          builder.AddMarkupContent(133, "<a href=\"/\">Step 1</a>");
         }
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
       }
-      __builder.CloseElement();
-      __builder.CloseElement();
-      __builder.CloseElement();
-      __builder.AddMarkupContent(134, "\n\n            ");
-      __builder.OpenElement(135, "div");
-      __builder.AddAttribute(136, "class", "folder-total");
-      __builder.AddMarkupContent(137, "\n                Selected: ");
+      builder.CloseElement();
+      builder.CloseElement();
+      builder.CloseElement();
+      builder.AddMarkupContent(134, "\n\n            ");
+      builder.OpenElement(135, "div");
+      builder.AddAttribute(136, "class", "folder-total");
+      builder.AddMarkupContent(137, "\n                Selected: ");
       // The range count comes from State.Included, while the photo, video and size totals come
       // from the cached fields.
-      __builder.AddContent(138, State.Included.Count.ToString("N0"));
-      __builder.AddContent(139, " range");
-      __builder.AddContent(140, State.Included.Count == 1 ? "" : "s");
-      __builder.AddMarkupContent(141, ",\n                ");
-      __builder.AddContent(142, _selPhotos.ToString("N0"));
-      __builder.AddContent(143, " photos, ");
-      __builder.AddContent(144, _selVideos.ToString("N0"));
-      __builder.AddContent(145, " videos, ");
-      __builder.AddContent(146, ByteFormatter.Format(_selBytes, withBytes: false));
-      __builder.CloseElement();
-      __builder.AddMarkupContent(147, "\n\n            ");
-      __builder.OpenElement(148, "div");
-      __builder.AddAttribute(149, "class", "actions");
-      __builder.AddAttribute(150, "style", "margin-top:14px");
-      __builder.OpenElement(151, "button");
-      __builder.AddAttribute(152, "type", "button");
-      __builder.AddAttribute(153, "class", "btn btn-secondary");
+      builder.AddContent(138, State.Included.Count.ToString("N0"));
+      builder.AddContent(139, " range");
+      builder.AddContent(140, State.Included.Count == 1 ? "" : "s");
+      builder.AddMarkupContent(141, ",\n                ");
+      builder.AddContent(142, _selPhotos.ToString("N0"));
+      builder.AddContent(143, " photos, ");
+      builder.AddContent(144, _selVideos.ToString("N0"));
+      builder.AddContent(145, " videos, ");
+      builder.AddContent(146, ByteFormatter.Format(_selBytes, withBytes: false));
+      builder.CloseElement();
+      builder.AddMarkupContent(147, "\n\n            ");
+      builder.OpenElement(148, "div");
+      builder.AddAttribute(149, "class", "actions");
+      builder.AddAttribute(150, "style", "margin-top:14px");
+      builder.OpenElement(151, "button");
+      builder.AddAttribute(152, "type", "button");
+      builder.AddAttribute(153, "class", "btn btn-secondary");
       // Export and Next need a non-empty selection and no running task.
-      __builder.AddAttribute(154, "disabled", _busy || State.Included.Count == 0);
-      __builder.AddAttribute(155, "onclick",
+      builder.AddAttribute(154, "disabled", _busy || State.Included.Count == 0);
+      builder.AddAttribute(155, "onclick",
           EventCallback.Factory.Create<MouseEventArgs>(this, ExportAsync));
-      __builder.AddContent(156, "Export CSV...");
-      __builder.CloseElement();
-      __builder.AddMarkupContent(157, "\n                ");
-      __builder.OpenElement(158, "button");
-      __builder.AddAttribute(159, "type", "button");
-      __builder.AddAttribute(160, "class", "btn");
-      __builder.AddAttribute(161, "disabled", _busy || State.Included.Count == 0);
-      __builder.AddAttribute(162, "onclick",
+      builder.AddContent(156, "Export CSV...");
+      builder.CloseElement();
+      builder.AddMarkupContent(157, "\n                ");
+      builder.OpenElement(158, "button");
+      builder.AddAttribute(159, "type", "button");
+      builder.AddAttribute(160, "class", "btn");
+      builder.AddAttribute(161, "disabled", _busy || State.Included.Count == 0);
+      builder.AddAttribute(162, "onclick",
           EventCallback.Factory.Create<MouseEventArgs>(this, NextAsync));
-      __builder.AddContent(163, "Next: clean up selected ranges");
-      __builder.CloseElement();
+      builder.AddContent(163, "Next: clean up selected ranges");
+      builder.CloseElement();
       if (_busy)
       {
-        __builder.OpenComponent<Spinner>(164);
-        __builder.AddComponentParameter(165, "Text", _busyText);
-        __builder.CloseComponent();
+        builder.OpenComponent<Spinner>(164);
+        builder.AddComponentParameter(165, "Text", _busyText);
+        builder.CloseComponent();
       }
-      __builder.CloseElement();
-      __builder.CloseElement();
+      builder.CloseElement();
+      builder.CloseElement();
     }
     else if (State.RangesLoaded && State.SafeThrough != null)
     {
-      __builder.AddMarkupContent(166, "<div class=\"card\">No ranges to show for this grouping.</div>");
+      builder.AddMarkupContent(166, "<div class=\"card\">No ranges to show for this grouping.</div>");
     }
   }
 }
