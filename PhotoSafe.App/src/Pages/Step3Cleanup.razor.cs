@@ -263,7 +263,7 @@ public sealed class Step3Cleanup : ComponentBase, IDisposable
         builder.AddAttribute(21, "aria-label", "Google Photos shows for " + from + " to " + to);
         // A null count leaves the box empty. The value is set from the stored count on every
         // render, which is how a reload after bad input puts the old number back.
-        builder.AddAttribute(22, "value", (object?)row.Record.GoogleCount);
+        builder.AddAttribute(22, "value", row.Record.GoogleCount);
         // A deleted row stays locked, and so does a row while its own save runs.
         builder.AddAttribute(23, "disabled", row.IsDeleted || busy);
         // onchange fires when the value is committed, not on each keystroke. The raw text goes to
