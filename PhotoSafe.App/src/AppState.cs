@@ -453,10 +453,10 @@ public sealed class AppState
             return 0;
         }
 
-        var count = Scan.TotalsFor(Ticked);
+        var totals = Scan.TotalsFor(Ticked);
         // Uses the same skip rule as SpaceCheck, so the file count and the space check describe
         // the same set of files.
-        return SkipAlreadyOnSsd ? count.ToCopyItems : count.Items;
+        return SkipAlreadyOnSsd ? totals.ToCopyItems : totals.Items;
     }
 
     public bool CanStartCopy(out string reason)

@@ -184,7 +184,7 @@ public sealed partial class CopyEngine(
         }
     }
 
-    private CopyEngine.Outcome CopyOne(ScannedFile sf, Session s, CancellationToken ct)
+    private Outcome CopyOne(ScannedFile sf, Session s, CancellationToken ct)
     {
         var file = sf.File;
 

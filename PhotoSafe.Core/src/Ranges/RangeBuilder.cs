@@ -14,15 +14,15 @@ public static class RangeBuilder
     /// <summary>The day before the latest verified or duplicate day. Null when nothing on the phone is verified yet.</summary>
     public static DateOnly? SafeThrough(IEnumerable<DaySummary> summaries)
     {
-        DateOnly? first = null;
+        DateOnly? latest = null;
         foreach (var s in summaries)
         {
             if (s.Status is not (FileStatus.Verified or FileStatus.Duplicate)) continue; // only days already on the SSD count
-            if (first is null || s.Day > first) first = s.Day;
+            if (latest is null || s.Day > latest) latest = s.Day;
         }
         // Example: a latest verified day of 2024-03-10 gives 2024-03-09; pending or failed rows
         // never move it.
-        return first is null ? null : first.Value.AddDays(-1);
+        return latest is null ? null : latest.Value.AddDays(-1);
     }
 
     /// <param name="summaries">Per-day counts by media type and status.</param>
