@@ -153,8 +153,7 @@ public sealed class AppState
     {
         // Open runs before anything is assigned. If it throws, the previous catalog and saved
         // folder stay as they were.
-        var catalog = CatalogDb.Open(folder);
-        Catalog = catalog;
+        Catalog = CatalogDb.Open(folder);
         Settings = Settings with { SsdFolder = folder };
         _store.Save(Settings);
         ClearScanAndResult();
